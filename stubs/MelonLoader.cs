@@ -1,0 +1,53 @@
+// Stand-in for the MelonLoader mod loader: the mod base class, its logger and its coroutines,
+// plus the frame step and the clean-up that the host's part drives them with.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace MelonLoader
+{
+    public abstract class MelonMod
+    {
+        public virtual void OnInitializeMelon()
+        {
+        }
+
+        public virtual void OnDeinitializeMelon()
+        {
+        }
+    }
+
+    public static class MelonLogger
+    {
+        public static void Msg(string text) => Console.WriteLine(text);
+
+        public static void Error(string text) => Console.WriteLine($"[ERROR] {text}");
+    }
+
+    public static class MelonCoroutines
+    {
+        private static readonly List<IEnumerator> running = new List<IEnumerator>();
+
+        // Runs the routine to its first yield at once, as the engine does; an unfinished one is
+        // kept for the frame steps.
+        public static void Start(IEnumerator routine)
+        {
+            if (routine.MoveNext())
+                running.Add(routine);
+        }
+
+        // Host side: one frame resumes each kept routine once. A routine started during the step
+        // waits for the next one.
+        public static void Step()
+        {
+            foreach (IEnumerator routine in running.ToArray())
+            {
+                if (!routine.MoveNext())
+                    running.Remove(routine);
+            }
+        }
+
+        // Host side: drops every kept routine, as when the game closes.
+        public static void StopAll() => running.Clear();
+    }
+}
