@@ -6,6 +6,8 @@ using MelonLoader;
 using UnityEngine;
 using BoneLib;
 
+[assembly: MelonInfo(typeof(ShellShock.Main), "ShellShock", "1.0.0", null)]
+
 namespace ShellShock
 {
     public class Main : MelonMod

@@ -17,6 +17,18 @@ namespace MelonLoader
         }
     }
 
+    // The loader finds a mod through this attribute on its assembly and creates SystemType.
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public class MelonInfoAttribute : Attribute
+    {
+        public MelonInfoAttribute(Type type, string name, string version, string author)
+        {
+            SystemType = type;
+        }
+
+        public Type SystemType { get; }
+    }
+
     public static class MelonLogger
     {
         public static void Msg(string text) => Console.WriteLine(text);
