@@ -49,9 +49,11 @@ namespace UnityEngine
         {
         }
 
-        public static T FindObjectOfType<T>() where T : Object
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
+        public static T[] FindObjectsOfType<T>() where T : Object
         {
-            return scene.SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+            return scene.SelectMany(g => g.components).OfType<T>().ToArray();
         }
     }
 
