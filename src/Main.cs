@@ -64,7 +64,9 @@ namespace ShellShock
             if (heartbeatSource != null)
             {
                 heartbeatSource.Stop();
-                // The whole object is destroyed, since it was created only to hold this source.
+                // The whole object is destroyed, since it was created only to hold this source;
+                // the clip is not part of it and is made anew on each start, so it goes too.
+                UnityEngine.Object.Destroy(heartbeatSource.clip);
                 GameObject.Destroy(heartbeatSource.gameObject);
                 heartbeatSource = null;
             }
