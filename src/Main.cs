@@ -198,9 +198,9 @@ namespace ShellShock
 
                 // Fixed offsets assume the "fmt " chunk comes right after the 12-byte header, as
                 // in a canonical WAV.
-                int channels = System.BitConverter.ToInt16(wavBytes, 22);
-                int sampleRate = System.BitConverter.ToInt32(wavBytes, 24);
-                int bitsPerSample = System.BitConverter.ToInt16(wavBytes, 34);
+                int channels = BitConverter.ToInt16(wavBytes, 22);
+                int sampleRate = BitConverter.ToInt32(wavBytes, 24);
+                int bitsPerSample = BitConverter.ToInt16(wavBytes, 34);
 
                 int dataChunkStart = FindDataChunk(wavBytes);
                 if (dataChunkStart == -1)
@@ -209,7 +209,7 @@ namespace ShellShock
                     return null;
                 }
 
-                int dataSize = System.BitConverter.ToInt32(wavBytes, dataChunkStart + 4);
+                int dataSize = BitConverter.ToInt32(wavBytes, dataChunkStart + 4);
                 // Samples begin after the 4-byte "data" id and 4-byte size; dataSize is taken from
                 // the header, not from the array length.
                 int audioDataStart = dataChunkStart + 8;
@@ -277,7 +277,7 @@ namespace ShellShock
                     return index;
                 }
 
-                int chunkSize = System.BitConverter.ToInt32(wavBytes, index + 4);
+                int chunkSize = BitConverter.ToInt32(wavBytes, index + 4);
                 // Each chunk is skipped as its 8-byte header plus its declared size, starting
                 // after the 12-byte RIFF/WAVE header.
                 index += 8 + chunkSize;
@@ -293,7 +293,7 @@ namespace ShellShock
 
             for (int i = 0; i < sampleCount; i++)
             {
-                short sample = System.BitConverter.ToInt16(bytes, startIndex + (i * 2));
+                short sample = BitConverter.ToInt16(bytes, startIndex + (i * 2));
                 // Dividing by 32768 maps -32768..32767 to -1.0..just under 1.0; 16384 becomes 0.5.
                 data[i] = sample / 32768.0f;
             }
@@ -324,8 +324,8 @@ namespace ShellShock
             {
                 // 32-bit data is read as IEEE float, so 32-bit integer PCM is not handled; values
                 // are clamped to Unity's -1..1 range.
-                float sample = System.BitConverter.ToSingle(bytes, startIndex + (i * 4));
-                data[i] = UnityEngine.Mathf.Clamp(sample, -1f, 1f);
+                float sample = BitConverter.ToSingle(bytes, startIndex + (i * 4));
+                data[i] = Mathf.Clamp(sample, -1f, 1f);
             }
 
             return data;
