@@ -144,8 +144,7 @@ namespace ShellShock
                 Assembly assembly = Assembly.GetExecutingAssembly();
 
                 MelonLogger.Msg($"Looking for resource: {resourceName}");
-                string[] allResources = assembly.GetManifestResourceNames();
-                foreach (string r in allResources)
+                foreach (string r in assembly.GetManifestResourceNames())
                 {
                     MelonLogger.Msg($"Found resource: {r}");
                 }
